@@ -15,10 +15,11 @@ public readonly record struct AppVersion(int Major, int Minor, int Patch) : ICom
         if (!Shape.IsMatch(text)) return false;
 
         var pieces = text.Split('.');
-        // A part too large for int throws OverflowException instead of returning false.
-        var major = int.Parse(pieces[0], CultureInfo.InvariantCulture);
-        var minor = pieces.Length > 1 ? int.Parse(pieces[1], CultureInfo.InvariantCulture) : 0;
-        var patch = pieces.Length > 2 ? int.Parse(pieces[2], CultureInfo.InvariantCulture) : 0;
+        // A part too large for int makes the parse fail, as a malformed shape does.
+        var minor = 0; var patch = 0;
+        if (!int.TryParse(pieces[0], CultureInfo.InvariantCulture, out var major) ||
+            pieces.Length > 1 && !int.TryParse(pieces[1], CultureInfo.InvariantCulture, out minor) ||
+            pieces.Length > 2 && !int.TryParse(pieces[2], CultureInfo.InvariantCulture, out patch)) return false;
         version = new(major, minor, patch);
         return true;
     }

@@ -76,9 +76,11 @@ public sealed class InstallTests : IDisposable
         Assert.True(AppVersion.TryParse("1.2.3.4", out var four));
         Assert.Equal(new AppVersion(1, 2, 3), four);
         Assert.False(AppVersion.TryParse("x", out _));
+        Assert.False(AppVersion.TryParse("1.99999999999", out _));
 
         Assert.True(AppVersion.Compare("1.10", "1.9") > 0);
         Assert.Throws<FormatException>(() => AppVersion.Compare("x", "1.0"));
+        Assert.Throws<FormatException>(() => AppVersion.Compare("1.0", "1.99999999999"));
     }
 
     [Fact]
