@@ -87,6 +87,11 @@ public static class DeltaPackage
         var current = InstallJournal.ReadCurrent(root);
         var target = Under(root, "versions/" + version);
         if (Directory.Exists(target)) throw new IOException("delta-target-exists");
+        var runtime = Under(root, "update-runtime");
+        var runtimeBackup = Under(root, "state/runtime-backup");
+        // A leftover backup would be ambiguous to restore, so the install stops instead of
+        // overwriting it.
+        if (Directory.Exists(runtimeBackup)) throw new IOException("runtime-backup-exists");
         var temp = Under(root, "state/delta-" + Guid.NewGuid().ToString("N"));
         try
         {
@@ -107,11 +112,6 @@ public static class DeltaPackage
             // The app folder goes into place before the helper is swapped. If the helper swap
             // fails, the new version folder stays in place.
             MoveRelaxed(Path.Combine(temp, "app"), target);
-            var runtime = Under(root, "update-runtime");
-            var runtimeBackup = Under(root, "state/runtime-backup");
-            // A leftover backup would be ambiguous to restore, so the install stops instead of
-            // overwriting it.
-            if (Directory.Exists(runtimeBackup)) throw new IOException("runtime-backup-exists");
             if (Directory.Exists(runtime)) MoveRelaxed(runtime, runtimeBackup);
             try { MoveRelaxed(Path.Combine(temp, "helper"), runtime); }
             catch { if (Directory.Exists(runtimeBackup) && !Directory.Exists(runtime)) MoveRelaxed(runtimeBackup, runtime); throw; }

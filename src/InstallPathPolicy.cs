@@ -7,7 +7,7 @@ public static class InstallPathPolicy
         reason = "";
         // Relative paths are rejected before GetFullPath so they are never resolved against the
         // current directory.
-        if (string.IsNullOrWhiteSpace(raw) || !Path.IsPathRooted(raw)) { reason = "path"; return false; }
+        if (string.IsNullOrWhiteSpace(raw) || !Path.IsPathFullyQualified(raw)) { reason = "path"; return false; }
         string full;
         try { full = Path.GetFullPath(raw); }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException) { reason = "path"; return false; }

@@ -147,12 +147,17 @@ public sealed class InstallTests : IDisposable
     }
 
     [Fact]
-    public void DeltaPackage_InstallWithAMissingBlobFailsAndLeavesNoNewVersion()
+    public void DeltaPackage_InstallWithAMissingBlobOrALeftoverBackupFailsAndLeavesNoNewVersion()
     {
         string manifest = CurrentAndManifest(withExeBlob: false);
         Assert.Equal("delta-hash", Assert.Throws<InvalidDataException>(() => DeltaPackage.Install(root, manifest, "1.1.0")).Message);
         Assert.False(Has("versions/1.1.0"));
         Assert.Equal("helper 1", Read("update-runtime/Selvonix.Update.exe"));
+
+        manifest = CurrentAndManifest(withExeBlob: true);
+        Write("state/runtime-backup/Selvonix.Update.exe", "helper 0");
+        Assert.Equal("runtime-backup-exists", Assert.Throws<IOException>(() => DeltaPackage.Install(root, manifest, "1.1.0")).Message);
+        Assert.False(Has("versions/1.1.0"));
     }
 
     [Fact]
