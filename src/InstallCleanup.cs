@@ -220,14 +220,14 @@ public static class InstallCleanup
                 {
                     if (clearState)
                     {
-                        DeleteTree(Path.Combine(full, "update"));
+                        DeleteOwnedTree(Path.Combine(full, "update"));
                     }
                 }
                 else if (keep.Count != 0 || preserveVersions != null || !string.IsNullOrEmpty(keepVersion))
                 {
                     if (keptInstallPresent && Regex.IsMatch(name, @"^\d+\.\d+(\.\d+){0,2}$"))
                     {
-                        DeleteTree(full);
+                        DeleteOwnedTree(full);
                     }
                 }
             }
@@ -235,7 +235,7 @@ public static class InstallCleanup
 
         if (clearState)
         {
-            DeleteTree(Path.Combine(root, "state", "helper"));
+            DeleteOwnedTree(Path.Combine(root, "state", "helper"));
             foreach (string file in new[] { "job.json", "result.txt", "ready.json" })
             {
                 DeleteFile(Path.Combine(root, "state", file));
@@ -409,11 +409,6 @@ public static class InstallCleanup
         {
             Directory.Move(backup, runtime);
         }
-    }
-
-    private static void DeleteTree(string path)
-    {
-        DeleteOwnedTree(path);
     }
 
     public static void DeleteOwnedTree(string path)
